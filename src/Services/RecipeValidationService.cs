@@ -302,3 +302,8 @@ public sealed class RecipeValidationService
             .Distinct(StringComparer.OrdinalIgnoreCase)];
     }
 }
+
+/// <summary>
+/// A localized problem and the hint that fixes it.
+/// </summary>
+public sealed record RecipeValidationIssue(string Message, string Fix);

@@ -112,3 +112,10 @@ public sealed partial class StaticWebValidationService
     [GeneratedRegex(@"(?:href|src)\s*=\s*""([^""]+)""", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex LocalReferenceRegex();
 }
+
+/// <summary>
+/// A reference on a page (path relative to the site root) that points at nothing inside the site.
+/// </summary>
+public sealed record StaticWebValidationIssue(string Page, string Reference);
+
+public sealed record StaticWebValidationResult(int PageCount, int CheckedReferenceCount, IReadOnlyList<StaticWebValidationIssue> Issues);

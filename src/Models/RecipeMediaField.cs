@@ -1,0 +1,8 @@
+namespace JaldeNo.Models;
+
+public enum RecipeMediaField
+{
+    CoverImage,
+    StepImage,
+    StepVideo
+}
