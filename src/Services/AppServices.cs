@@ -7,4 +7,5 @@ public static class AppServices
 {
     public static LocalizationService Localization { get; } = new();
     public static AppSettingsService Settings { get; } = new();
+    public static RecipeWebServerService WebServer { get; } = new(Settings, Localization);
 }
