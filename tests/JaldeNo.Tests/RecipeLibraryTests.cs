@@ -136,6 +136,28 @@ public class RecipeLibraryTests
         Assert.Equal(["salt", "Salt-2", "salt-2-2", "SALT-3"], ingredients.Select(x => x.Id));
     }
 
+    [Fact]
+    public void SettingsSurviveARestartAndTheLanguageFollowsThem()
+    {
+        using var folder = new TestFolder();
+        var path = folder.Combine("settings", "settings.json");
+        var first = new AppSettingsService(path);
+        Assert.Equal(first.DefaultRecipesFolder, first.Current.RecipesFolder);
+
+        var saved = new AppSettings { RecipesFolder = folder.Path, PreferredLanguage = "cs", WebServer = new WebServerSettings { HttpPort = 5123 } };
+        first.Save(saved);
+        var restarted = new AppSettingsService(path);
+
+        Assert.Same(saved, first.Current);
+        Assert.Equal((folder.Path, "cs", 5123), (restarted.Current.RecipesFolder, restarted.Current.PreferredLanguage, restarted.Current.WebServer.HttpPort));
+        var localization = new LocalizationService();
+        localization.SetLanguage(restarted.Current.PreferredLanguage);
+        Assert.Equal(("cs", "Ostatní"), (localization.CurrentLanguageCode, localization.Get("Recipe.Other")));
+        Assert.Equal("Missing.Key", localization.Get("Missing.Key"));
+        localization.SetLanguage("de");
+        Assert.Equal("en", localization.CurrentLanguageCode);
+    }
+
     private static string WithAmount(Ingredient ingredient, double amount)
     {
         ingredient.Amount = amount;
