@@ -115,7 +115,7 @@ public sealed partial class RecipeService
     }
 
     private static bool IsReadFailure(Exception ex) =>
-        ex is JsonException or IOException or UnauthorizedAccessException or NotSupportedException;
+        ex is JsonException or InvalidDataException or IOException or UnauthorizedAccessException or NotSupportedException;
 
     /// <summary>
     /// Replaces each {key} with the formatted line of the ingredient the step's reference for that

@@ -63,6 +63,7 @@ public class RecipeLibraryTests
         using var folder = new TestFolder();
         var service = new RecipeService(_localization);
         folder.Write("broken/recipe.json", "{ not json");
+        folder.Write("null/recipe.json", "null");
         var recovered = CreateRecipe(folder.Combine("recovered"), "Recovered");
         service.SaveRecipe(recovered);
         service.SaveRecipe(recovered);
@@ -79,7 +80,8 @@ public class RecipeLibraryTests
         var result = service.LoadAllRecipes(folder.Path);
 
         Assert.Equal(["External", "Missing", "Recovered"], result.Recipes.Select(x => x.Title));
-        Assert.EndsWith(Path.Combine("broken", "recipe.json"), Assert.Single(result.Errors).Path);
+        Assert.Equal([Path.Combine("broken", "recipe.json"), Path.Combine("null", "recipe.json")],
+            result.Errors.Select(error => Path.GetRelativePath(folder.Path, error.Path)));
         Assert.EndsWith(Path.Combine("recovered", "recipe.json"), Assert.Single(result.Recoveries).Path);
         Assert.Contains("step.jpg", Assert.Single(result.Warnings).Message);
         var issue = Assert.Single(result.MediaRepairIssues);
