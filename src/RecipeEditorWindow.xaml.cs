@@ -111,6 +111,12 @@ public partial class RecipeEditorWindow : Window
             return;
         }
 
+        // A copy is saved into a new folder, so the source recipe's own files come along.
+        if (_session.IsNewRecipe && _session.OriginalSnapshot is { } source)
+        {
+            _pendingMedia.AddSourceRecipeMedia(recipe, source.FolderPath);
+        }
+
         _isSaving = true;
         SaveButton.IsEnabled = false;
         try

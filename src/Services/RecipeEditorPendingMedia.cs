@@ -14,6 +14,26 @@ public sealed class RecipeEditorPendingMedia
 
     public Dictionary<RecipeStep, string> StepVideoSourcePaths { get; } = [];
 
+    /// <summary>
+    /// For a copy: the local cover, step images and step videos that the references still name in
+    /// the source recipe's folder, so the save brings them into the copy's own folder. Files picked
+    /// in the editor, web URLs and missing files are left as they are.
+    /// </summary>
+    public void AddSourceRecipeMedia(Recipe copy, string sourceFolderPath)
+    {
+        CoverImageSourcePath ??= FindSourceFile(sourceFolderPath, copy.CoverImage);
+        foreach (var step in copy.Steps)
+        {
+            if (!StepImageSourcePaths.ContainsKey(step) && FindSourceFile(sourceFolderPath, step.Image) is { } image)
+                StepImageSourcePaths[step] = image;
+            if (!StepVideoSourcePaths.ContainsKey(step) && FindSourceFile(sourceFolderPath, step.Video) is { } video)
+                StepVideoSourcePaths[step] = video;
+        }
+    }
+
+    private static string? FindSourceFile(string folderPath, string reference) =>
+        RecipePathResolver.TryResolveLocalPath(folderPath, reference, out var path) && File.Exists(path) ? path : null;
+
     public void Clear()
     {
         CoverImageSourcePath = null;

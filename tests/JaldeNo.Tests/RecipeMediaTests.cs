@@ -36,7 +36,8 @@ public class RecipeMediaTests
         Assert.Equal(["cover image", "step image"], new[] { "cover.jpg", "gulas-step-1.png" }.Select(name => File.ReadAllText(Path.Combine(recipeFolder, name))));
         Assert.Null(pending.CoverImageSourcePath);
 
-        var copy = new RecipeEditorSession(saved, true, "Main").WorkingRecipe;
+        var copySession = new RecipeEditorSession(saved, true, "Main");
+        var copy = copySession.WorkingRecipe;
         await Assert.ThrowsAsync<RecipeFolderExistsException>(() => saver.SaveAsync(copy, root, true, new RecipeEditorPendingMedia()));
 
         // A failed download rolls back a new recipe (staging folder) and an existing one (files it copied).
@@ -56,6 +57,14 @@ public class RecipeMediaTests
         await Assert.ThrowsAsync<HttpRequestException>(() => saver.SaveAsync(edited, root, false, otherPending));
         Assert.Equal(("cover.jpg", brokenUrl), (edited.CoverImage, edited.Steps[1].Image));
         Assert.Equal(filesBefore, Directory.GetFiles(recipeFolder));
+
+        // A copy saved under a new id brings the source recipe's own files into its new folder.
+        copy.Id = "gulas-copy";
+        var copyPending = new RecipeEditorPendingMedia();
+        copyPending.AddSourceRecipeMedia(copy, copySession.OriginalSnapshot!.FolderPath);
+        await saver.SaveAsync(copy, root, copySession.IsNewRecipe, copyPending);
+        Assert.Equal(["cover image", "step image"], new[] { "cover.jpg", "gulas-step-1.png" }.Select(name => File.ReadAllText(Path.Combine(root, "gulas-copy", name))));
+        Assert.False(new RecipeService(_localization).LoadAllRecipes(root).HasWarnings);
     }
 
     [Fact]
