@@ -181,6 +181,9 @@ public partial class RecipeTransferWindow : Window
             // The count accumulates across several imports in one session and includes recipes
             // imported by a run that also reported errors.
             ImportedRecipesCount += result.Imported.Count;
+            // The imported recipes now exist, so the next analysis flags them as already imported.
+            _existingRecipeIds.UnionWith(result.Imported.Select(recipe => recipe.RecipeId).Where(value => !string.IsNullOrWhiteSpace(value)));
+            _existingSlugs.UnionWith(result.Imported.Select(recipe => recipe.Slug).Where(value => !string.IsNullOrWhiteSpace(value)));
             if (result.IsSuccessful)
             {
                 StatusTextBlock.Text = _localization.Format("RecipeTransfer.ImportSuccess", result.Imported.Count);
