@@ -253,7 +253,8 @@ public partial class MetadataManagementWindow : Window
         }
 
         // Same clean-up as a rename, but the removed value is filtered out instead of replaced. A
-        // recipe whose only entry is removed ends up with an empty list.
+        // recipe whose only entry is removed ends up with an empty list, which the save turns into
+        // the default category.
         var changes = _recipes
             .Where(recipe => (isCategory ? recipe.Categories : recipe.Tags).Any(metadata => string.Equals(metadata, value, StringComparison.OrdinalIgnoreCase)))
             .Select(recipe => new MetadataChange(
@@ -291,6 +292,9 @@ public partial class MetadataManagementWindow : Window
             if (isCategory)
             {
                 recipe.Categories = change.Values.ToList();
+                // The legacy Category still mirrors the old first entry; cleared, an emptied list
+                // gets the default category instead of the removed one.
+                recipe.Category = string.Empty;
                 recipe.NormalizeCategories();
             }
             else
