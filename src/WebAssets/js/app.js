@@ -26,12 +26,15 @@ document.querySelectorAll('[data-ingredient-list]').forEach(list => {
   });
 });
 
-// Cooking page: one step at a time, with its own completion mark and timer.
+// Cooking page: one step at a time, with its own completion mark and timer. The current step and
+// the completed steps of each recipe are kept across reloads under the page's cook key.
 const steps = [...document.querySelectorAll('.cook-step')];
 if (steps.length > 0) {
   const current = document.getElementById('cook-current');
   const complete = document.querySelector('[data-cook-complete]');
-  const done = new Set();
+  const key = 'cooking:' + document.querySelector('[data-cook-key]').dataset.cookKey;
+  const saved = JSON.parse(localStorage.getItem(key) || '{}');
+  const done = new Set(saved.done || []);
   let index = 0;
   const show = next => {
     index = Math.min(Math.max(next, 0), steps.length - 1);
@@ -39,7 +42,9 @@ if (steps.length > 0) {
     current.textContent = index + 1;
     complete.textContent = done.has(index) ? complete.dataset.labelCompleted : complete.dataset.labelComplete;
     complete.classList.toggle('done', done.has(index));
+    localStorage.setItem(key, JSON.stringify({ index, done: [...done] }));
   };
+  show(saved.index || 0);
   document.querySelector('[data-cook-prev]').addEventListener('click', () => show(index - 1));
   document.querySelector('[data-cook-next]').addEventListener('click', () => show(index + 1));
   complete.addEventListener('click', () => {
