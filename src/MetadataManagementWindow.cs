@@ -80,12 +80,12 @@ public partial class MetadataManagementWindow : Window
     /// </summary>
     private int CountRecipesUsingCategory(string category)
     {
-        return _recipes.Count(r => r.Categories.Any(c => string.Equals(c, category, StringComparison.OrdinalIgnoreCase)));
+        return _recipes.Count(r => r.Categories.Any(c => string.Equals(c?.Trim(), category, StringComparison.OrdinalIgnoreCase)));
     }
 
     private int CountRecipesUsingTag(string tag)
     {
-        return _recipes.Count(r => r.Tags.Any(t => string.Equals(t, tag, StringComparison.OrdinalIgnoreCase)));
+        return _recipes.Count(r => r.Tags.Any(t => string.Equals(t?.Trim(), tag, StringComparison.OrdinalIgnoreCase)));
     }
 
     private static void SelectItem(ListBox listBox, string? name)
@@ -222,11 +222,11 @@ public partial class MetadataManagementWindow : Window
         // blanks dropped, trimmed, duplicates merged ignoring case and sorted. Example: ["Soup",
         // "stew"] renaming "soup" to "Stew" gives ["Stew"], so two entries merge into one.
         var changes = _recipes
-            .Where(recipe => (isCategory ? recipe.Categories : recipe.Tags).Any(value => string.Equals(value, oldValue, StringComparison.OrdinalIgnoreCase)))
+            .Where(recipe => (isCategory ? recipe.Categories : recipe.Tags).Any(value => string.Equals(value?.Trim(), oldValue, StringComparison.OrdinalIgnoreCase)))
             .Select(recipe => new MetadataChange(
                 recipe,
                 (isCategory ? recipe.Categories : recipe.Tags)
-                    .Select(value => string.Equals(value, oldValue, StringComparison.OrdinalIgnoreCase) ? newValue : value)
+                    .Select(value => string.Equals(value?.Trim(), oldValue, StringComparison.OrdinalIgnoreCase) ? newValue : value)
                     .Where(value => !string.IsNullOrWhiteSpace(value))
                     .Select(value => value.Trim())
                     .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -256,11 +256,11 @@ public partial class MetadataManagementWindow : Window
         // recipe whose only entry is removed ends up with an empty list, which the save turns into
         // the default category.
         var changes = _recipes
-            .Where(recipe => (isCategory ? recipe.Categories : recipe.Tags).Any(metadata => string.Equals(metadata, value, StringComparison.OrdinalIgnoreCase)))
+            .Where(recipe => (isCategory ? recipe.Categories : recipe.Tags).Any(metadata => string.Equals(metadata?.Trim(), value, StringComparison.OrdinalIgnoreCase)))
             .Select(recipe => new MetadataChange(
                 recipe,
                 (isCategory ? recipe.Categories : recipe.Tags)
-                    .Where(v => !string.Equals(v, value, StringComparison.OrdinalIgnoreCase))
+                    .Where(v => !string.Equals(v?.Trim(), value, StringComparison.OrdinalIgnoreCase))
                     .Where(v => !string.IsNullOrWhiteSpace(v))
                     .Select(v => v.Trim())
                     .Distinct(StringComparer.OrdinalIgnoreCase)
