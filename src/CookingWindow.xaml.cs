@@ -754,6 +754,13 @@ namespace JaldeNo
 
         private void Window_KeyDown(object sender, KeyEventArgs e)
         {
+            // While a timer save awaits, the keys for navigation and the timer are locked like
+            // their buttons.
+            if (_isSavingTimer && e.Key is Key.Right or Key.Left or Key.Space)
+            {
+                return;
+            }
+
             if (e.Key == Key.Right)
             {
                 NextButton_Click(sender, e);
