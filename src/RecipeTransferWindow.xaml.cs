@@ -24,6 +24,7 @@ public partial class RecipeTransferWindow : Window
     private readonly ObservableCollection<TransferItem> _importItems = [];
     private readonly ObservableCollection<TransferItem> _exportItems = [];
     private bool _isBusy;
+    private string _analyzedArchivePath = string.Empty;
 
     public RecipeTransferWindow(
         IReadOnlyCollection<Recipe> recipes,
@@ -121,6 +122,7 @@ public partial class RecipeTransferWindow : Window
             // The list is cleared only after the background analysis returns, so a failed analysis
             // replaces the old list through the catch block rather than leaving stale entries.
             _importItems.Clear();
+            _analyzedArchivePath = archivePath;
             var duplicateCount = 0;
             foreach (var candidate in analysis.Recipes)
             {
@@ -170,10 +172,9 @@ public partial class RecipeTransferWindow : Window
             return;
         }
 
-        // The path is read again from the text box rather than kept from the analysis, so editing
-        // the box after analyzing imports the selected entry paths from whatever file it now
-        // names.
-        var archivePath = ImportArchiveTextBox.Text.Trim();
+        // The entry paths are imported from the archive they were analyzed in, even if the box
+        // was edited since.
+        var archivePath = _analyzedArchivePath;
         SetBusy(true, _localization.Get("RecipeTransfer.Importing"));
         try
         {
