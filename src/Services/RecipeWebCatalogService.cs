@@ -123,8 +123,8 @@ public sealed class RecipeWebCatalogService
     private static string FindStepReference(Recipe recipe, string mediaId, string suffix, Func<RecipeStep, string> selector)
     {
         // Cuts off "step-" (5 characters) and the suffix; "step-3-video" gives "3". Non-numeric
-        // text yields empty.
-        if (!int.TryParse(mediaId[5..^suffix.Length], out var id))
+        // text, or an id like "step-video" where prefix and suffix overlap, yields empty.
+        if (mediaId.Length < 5 + suffix.Length || !int.TryParse(mediaId[5..^suffix.Length], out var id))
         {
             return string.Empty;
         }
