@@ -152,11 +152,12 @@ public partial class SettingsWindow : Window
     private async void StartWebServerButton_Click(object sender, RoutedEventArgs e)
     {
         // Ticked before the readiness check so TrySaveSettings persists IsEnabled = true; it is
-        // unticked again if the user declines, and left ticked if saving then fails.
+        // restored to its earlier state if the user declines, and left ticked if saving then fails.
+        var wasEnabled = WebServerEnabledCheckBox.IsChecked;
         WebServerEnabledCheckBox.IsChecked = true;
         if (!ConfirmPublicationReadiness())
         {
-            WebServerEnabledCheckBox.IsChecked = false;
+            WebServerEnabledCheckBox.IsChecked = wasEnabled;
             return;
         }
         if (!TrySaveSettings())
