@@ -46,6 +46,7 @@ public sealed class RecipeWebHost : IAsyncDisposable
             ?? IPAddress.Loopback.ToString();
         Status = new WebServerStatus(WebServerState.Starting, localAddress, _settings.HttpPort, string.Empty);
 
+        WebApplication? app = null;
         try
         {
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions
@@ -88,7 +89,7 @@ public sealed class RecipeWebHost : IAsyncDisposable
                 });
             builder.Services.AddAuthorization();
 
-            var app = builder.Build();
+            app = builder.Build();
             var catalog = new RecipeWebCatalogService(_recipesFolder, _localization);
             var texts = new WebTextProvider();
             // These headers are set before next(), so they are present on every response,
@@ -231,6 +232,11 @@ public sealed class RecipeWebHost : IAsyncDisposable
         catch (Exception ex)
         {
             Status = new WebServerStatus(WebServerState.Error, localAddress, _settings.HttpPort, ex.Message);
+            // A host that was built but failed to start is disposed, so a retry leaks nothing.
+            if (app is not null)
+            {
+                await app.DisposeAsync().ConfigureAwait(false);
+            }
             // Status records the failure message for the UI, and the exception is still rethrown
             // to the caller.
             throw;
