@@ -129,25 +129,25 @@ public sealed class RecipeMediaRepairService
         return target;
     }
 
-    private static string BaseName(RecipeMediaRepairIssue x) => x.Field switch
+    private static string BaseName(RecipeMediaRepairIssue issue) => issue.Field switch
     {
         RecipeMediaField.CoverImage => "cover",
-        RecipeMediaField.StepImage => $"step-{x.Step?.Id ?? 0}-image",
-        _ => $"step-{x.Step?.Id ?? 0}-video"
+        RecipeMediaField.StepImage => $"step-{issue.Step?.Id ?? 0}-image",
+        _ => $"step-{issue.Step?.Id ?? 0}-video"
     };
 
-    private static string GetReference(RecipeMediaRepairIssue x) => x.Field switch
+    private static string GetReference(RecipeMediaRepairIssue issue) => issue.Field switch
     {
-        RecipeMediaField.CoverImage => x.Recipe.CoverImage,
-        RecipeMediaField.StepImage => x.Step?.Image ?? "",
-        _ => x.Step?.Video ?? ""
+        RecipeMediaField.CoverImage => issue.Recipe.CoverImage,
+        RecipeMediaField.StepImage => issue.Step?.Image ?? "",
+        _ => issue.Step?.Video ?? ""
     };
 
-    private static void SetReference(RecipeMediaRepairIssue x, string value)
+    private static void SetReference(RecipeMediaRepairIssue issue, string value)
     {
-        if (x.Field == RecipeMediaField.CoverImage) x.Recipe.CoverImage = value;
-        else if (x.Field == RecipeMediaField.StepImage && x.Step is not null) x.Step.Image = value;
-        else if (x.Step is not null) x.Step.Video = value;
+        if (issue.Field == RecipeMediaField.CoverImage) issue.Recipe.CoverImage = value;
+        else if (issue.Field == RecipeMediaField.StepImage && issue.Step is not null) issue.Step.Image = value;
+        else if (issue.Step is not null) issue.Step.Video = value;
     }
 
     private static void RollBack(
