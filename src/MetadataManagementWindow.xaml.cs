@@ -112,12 +112,12 @@ public partial class MetadataManagementWindow : Window
         listBox.SelectedIndex = listBox.Items.Count > 0 ? 0 : -1;
     }
 
-    private void MetadataListBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void MetadataListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         UpdateSelectedInfo();
     }
 
-    private void MetadataTabControl_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void MetadataTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // SelectionChanged bubbles, so the ListBox selection events inside each tab also reach
         // this handler; only a real tab switch passes.
@@ -311,7 +311,7 @@ public partial class MetadataManagementWindow : Window
         _isSaving = true;
         MetadataTabControl.IsEnabled = false;
         CloseButton.IsEnabled = false;
-        Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+        Mouse.OverrideCursor = Cursors.Wait;
 
         try
         {
