@@ -555,7 +555,7 @@ namespace JaldeNo
             try
             {
                 // Local targets are made absolute because MediaElement needs an absolute Uri.
-                var fullPath = System.IO.Path.GetFullPath(target);
+                var fullPath = Path.GetFullPath(target);
 
                 if (!File.Exists(fullPath))
                 {

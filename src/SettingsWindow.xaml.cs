@@ -199,7 +199,7 @@ public partial class SettingsWindow : Window
                 UseShellExecute = true
             });
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)
         {
             MessageBox.Show(this, ex.Message, _localization.Get("Common.Error"),
                 MessageBoxButton.OK, MessageBoxImage.Error);
@@ -276,7 +276,7 @@ public partial class SettingsWindow : Window
                 UseShellExecute = true
             });
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
             MessageBox.Show(this, _localization.Format("Settings.OpenFolderFailed", ex.Message), _localization.Get("Common.Error"),
                 MessageBoxButton.OK, MessageBoxImage.Error);
